@@ -46,7 +46,9 @@ namespace Syvetix.InternetFilers {
 			InitializeComponent();
 
 			// The WebBrowser ActiveX control needs a single-threaded apartment.
-			Thread.CurrentThread.ApartmentState = ApartmentState.STA;
+			// Mono refuses it on a thread that has already started; the control works without it there.
+			try {Thread.CurrentThread.ApartmentState = ApartmentState.STA;}
+			catch (ThreadStateException) {}
 		}
 
 		public string GetQueryString(QueryPair[] pairs) {

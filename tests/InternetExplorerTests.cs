@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Syvetix.InternetFilers;
+using Xunit;
+
+// Windows Forms under Mono wants one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class InternetExplorerTests {
+	const string Page = "<html><head><title>Echo &amp; Page</title></head><body><p>Method={0} Referer={1} Type={2} Cookie={3} Body={4}</p>"
+		+ "<input type=\"hidden\" name=\"__VIEWSTATE\" value=\"dDw+x/y=\" /></body></html>";
+	static readonly string server = Serve();
+	readonly InternetExplorer ie = new InternetExplorer();
+
+	// Serves Page on a free port of 127.0.0.1, echoing what each request sent; /redirect sends on to /echo.
+	static string Serve() {
+		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		string prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+		probe.Stop();
+		HttpListener listener = new HttpListener();
+		listener.Prefixes.Add(prefix);
+		listener.Start();
+		new Thread(() => {while (true) {Answer(listener.GetContext());}}) {IsBackground = true}.Start();
+		return prefix;
+	}
+	static void Answer(HttpListenerContext context) {
+		HttpListenerRequest request = context.Request;
+		if (request.Url.AbsolutePath == "/redirect") {context.Response.Redirect(server + "echo");}
+		else {
+			string body = new StreamReader(request.InputStream).ReadToEnd();
+			byte[] page = Encoding.UTF8.GetBytes(string.Format(Page, request.HttpMethod, request.Headers["Referer"], request.ContentType, request.Headers["Cookie"], body));
+			context.Response.OutputStream.Write(page, 0, page.Length);
+		}
+		context.Response.Close();
+	}
+
+	[Fact]
+	public void NavigateFollowsRedirectAndReadsThePage() {
+		ie.Navigate(server + "redirect", "echo & PAGE");
+		Assert.Equal(server + "echo", ie.URL);
+		Assert.Equal(server, ie.BaseURL);
+		Assert.Equal("Echo & Page", ie.Title);
+		Assert.True(ie.TitleContains("echo"));
+		Assert.False(ie.TitleContains("other"));
+		Assert.StartsWith("<body><p>Method=GET", ie.GetDocumentHTML());
+		Assert.Equal("GET", ie.GetMatch(@"Method=(\w+)", RegexOptions.None).Groups[1].Value);
+	}
+
+	[Fact]
+	public void NavigateThrowsOnWrongTitleAndOnNoAnswer() {
+		Assert.Throws<UnexpectedPageException>(() => ie.Navigate(server + "echo", "Login"));
+		TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+		closed.Start();
+		int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+		closed.Stop();
+		Assert.Throws<NavigateException>(() => ie.Navigate("http://127.0.0.1:" + port + "/"));
+	}
+
+	[Fact]
+	public void PostFormDataPostsTheQueryWithTheLastPageAsReferer() {
+		ie.Navigate(server + "echo");
+		ie.PostFormData(server + "echo", new QueryPair[] {new QueryPair("a", "1"), new QueryPair("b", "x y")}, "Echo");
+		Assert.Contains("Method=POST Referer=" + server + "echo Type=application/x-www-form-urlencoded Cookie= Body=a=1&b=x y<", ie.GetDocumentHTML());
+		ie.PostFormData(server + "echo", "q=2", "Referer: http://example.test/\r\n", null);
+		Assert.Contains("Method=POST Referer=http://example.test/ Type= Cookie= Body=q=2<", ie.GetDocumentHTML());
+	}
+
+	[Fact]
+	public void GetQueryStringSkipsUnnamedPairs() {
+		Assert.Equal("a=1&b=2", ie.GetQueryString(new QueryPair[] {null, new QueryPair(" ", "x"), new QueryPair("a", "1"), new QueryPair("b", "2")}));
+		Assert.Null(ie.GetQueryString(new QueryPair[0]));
+		Assert.Null(ie.GetQueryString(null));
+	}
+
+	[Fact]
+	public void GetViewStateReadsTheHiddenInput() {
+		Assert.Null(ie.GetViewState(false));
+		Assert.Equal("dDw+x/y=", ie.GetViewState(server + "echo", "Echo"));
+		Assert.Equal("dDw%2Bx/y=", ie.GetViewState(true));
+		Assert.Equal("dDw%2Bx/y=", ie.GetViewState(server + "echo", null, true));
+	}
+}
