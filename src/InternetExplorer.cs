@@ -93,39 +93,37 @@ namespace Syvetix.InternetFilers {
 
 		public event AxSHDocVw.DWebBrowserEvents2_DocumentCompleteEventHandler DocumentComplete {
 			add {
-				// The delegate is rewrapped, but removal still matches because delegate equality
-				// compares target and method.
-				documentCompleteHandler += new AxSHDocVw.DWebBrowserEvents2_DocumentCompleteEventHandler(value);
+				documentCompleteHandler += value;
 			}
 			
 			remove {
-				documentCompleteHandler -= new AxSHDocVw.DWebBrowserEvents2_DocumentCompleteEventHandler(value);
+				documentCompleteHandler -= value;
 			}
 		}
 		public event AxSHDocVw.DWebBrowserEvents2_NavigateComplete2EventHandler NavigateComplete2 {
 			add {
-				navigateComplete2Handler += new AxSHDocVw.DWebBrowserEvents2_NavigateComplete2EventHandler(value);
+				navigateComplete2Handler += value;
 			}
 			
 			remove {
-				navigateComplete2Handler -= new AxSHDocVw.DWebBrowserEvents2_NavigateComplete2EventHandler(value);
+				navigateComplete2Handler -= value;
 			}
 		}
 		public event AxSHDocVw.DWebBrowserEvents2_NewWindow2EventHandler NewWindow {
 			add {
-				newWindowHandler += new AxSHDocVw.DWebBrowserEvents2_NewWindow2EventHandler(value);
+				newWindowHandler += value;
 			}
 			remove {
-				newWindowHandler -= new AxSHDocVw.DWebBrowserEvents2_NewWindow2EventHandler(value);
+				newWindowHandler -= value;
 			}
 		}
 		public event LoadingEvent Loading {
 			add {				
-				loadingHandler += new LoadingEvent(value);
+				loadingHandler += value;
 			}
 
 			remove {
-				loadingHandler -= new LoadingEvent(value);
+				loadingHandler -= value;
 			}
 		}
 
@@ -329,6 +327,7 @@ namespace Syvetix.InternetFilers {
 			this.ie.OcxState = ((System.Windows.Forms.AxHost.State)(resources.GetObject("ie.OcxState")));
 			this.ie.Size = new System.Drawing.Size(216, 216);
 			this.ie.TabIndex = 0;
+			this.ie.DocumentComplete += new AxSHDocVw.DWebBrowserEvents2_DocumentCompleteEventHandler(this.ie_DocumentComplete);
 			this.ie.NavigateComplete2 += new AxSHDocVw.DWebBrowserEvents2_NavigateComplete2EventHandler(this.ie_NavigateComplete2);
 			this.ie.NewWindow2 += new AxSHDocVw.DWebBrowserEvents2_NewWindow2EventHandler(this.ie_NewWindow3);
 			this.ie.NewWindow2 += new AxSHDocVw.DWebBrowserEvents2_NewWindow2EventHandler(this.ie_BlockNewWindow);

@@ -85,4 +85,25 @@ public class InternetExplorerTests {
 		Assert.Equal("dDw%2Bx/y=", ie.GetViewState(true));
 		Assert.Equal("dDw%2Bx/y=", ie.GetViewState(server + "echo", null, true));
 	}
+
+	[Fact]
+	public void NavigateRaisesEventsUntilTheirHandlersAreRemoved() {
+		int loading = 0, navigated = 0, completed = 0;
+		InternetExplorer.LoadingEvent onLoading = sender => loading++;
+		AxSHDocVw.DWebBrowserEvents2_NavigateComplete2EventHandler onNavigated = (sender, e) => navigated++;
+		AxSHDocVw.DWebBrowserEvents2_DocumentCompleteEventHandler onCompleted = (sender, e) => completed++;
+		ie.Loading += onLoading;
+		ie.NavigateComplete2 += onNavigated;
+		ie.DocumentComplete += onCompleted;
+		ie.Navigate(server + "echo");
+		Assert.True(loading > 0);
+		Assert.Equal(new int[] {1, 1}, new int[] {navigated, completed});
+		Assert.True(ie.Loaded);
+		ie.Loading -= onLoading;
+		ie.NavigateComplete2 -= onNavigated;
+		ie.DocumentComplete -= onCompleted;
+		loading = 0;
+		ie.Navigate(server + "echo");
+		Assert.Equal(new int[] {0, 1, 1}, new int[] {loading, navigated, completed});
+	}
 }
