@@ -39,6 +39,11 @@ namespace AxSHDocVw {
 		// Loads the page now and throws where it can't; the page is put in place, and the events
 		// raised, when the caller next pumps messages on this control's thread.
 		public void Navigate(string URL, ref object flags, ref object targetFrameName, ref object postData, ref object headers) {
+			if ("_blank".Equals(targetFrameName)) {
+				DWebBrowserEvents2_NewWindow2Event e = new DWebBrowserEvents2_NewWindow2Event();
+				if (NewWindow2 != null) {NewWindow2(this, e);}
+				if (e.cancel) {return;}
+			}
 			WebRequest request = WebRequest.Create(URL);
 			HttpWebRequest http = request as HttpWebRequest;
 			if (http != null) {

@@ -5,6 +5,7 @@ namespace mshtml {
 	using System.Collections;
 	using System.Collections.Generic;
 	using System.Net;
+	using System.Text;
 	using System.Text.RegularExpressions;
 	using AxSHDocVw;
 
@@ -83,7 +84,34 @@ namespace mshtml {
 			position = tag.Index;
 		}
 
-		public void click() {throw new NotImplementedException("The stand-in does not click yet.");}
+		// A submit input sends its form through the browser, as a browser does: to the form's action
+		// by its method, with each named input of the form but the other submit buttons.
+		public void click() {
+			if (!IsSubmit) {return;}
+			Match form = Regex.Match(document.html, @"<form\b[\s\S]*?</form>", RegexOptions.IgnoreCase);
+			while (form.Success && form.Index + form.Length < position) {form = form.NextMatch();}
+			if (!form.Success || form.Index > position) {return;}
+			List<string> fields = new List<string>();
+			foreach (HTMLInputElementClass input in document.all) {
+				string name = (string)input.getAttribute("name", 0);
+				if (name != null && input.position > form.Index && input.position < form.Index + form.Length && (input == this || !input.IsSubmit)) {
+					fields.Add(WebUtility.UrlEncode(name) + "=" + WebUtility.UrlEncode((string)input.getAttribute("value", 0)));
+				}
+			}
+			HTMLElement tag = new HTMLElement(form.Value);
+			string url = new Uri(new Uri(document.location.href), (string)tag.getAttribute("action", 0) ?? string.Empty).AbsoluteUri;
+			object flags = null, target = tag.getAttribute("target", 0), data = null, headers = null;
+			if ("post".Equals((string)tag.getAttribute("method", 0), StringComparison.OrdinalIgnoreCase)) {
+				data = Encoding.ASCII.GetBytes(string.Join("&", fields));
+				headers = "Content-Type: application/x-www-form-urlencoded\r\n";
+			}
+			else {url = url.Split('?')[0] + "?" + string.Join("&", fields);}
+			document.browser.Navigate(url, ref flags, ref target, ref data, ref headers);
+		}
+
+		private bool IsSubmit {
+			get {return "submit".Equals((string)getAttribute("type", 0), StringComparison.OrdinalIgnoreCase);}
+		}
 	}
 
 	public class HTMLElementCollection : IHTMLElementCollection {

@@ -13,6 +13,8 @@ using Xunit;
 
 public class InternetExplorerTests {
 	const string Page = "<html><head><title>Echo &amp; Page</title></head><body><p>Method={0} Referer={1} Type={2} Cookie={3} Body={4}</p>"
+		+ "<form action=\"login\" method=\"post\"><input name=\"user\" value=\"ann lee\"><input type=\"submit\" name=\"login\" value=\"Log in\">"
+		+ "<input type=\"submit\" name=\"cancel\"></form><form action=\"popup\" target=\"_blank\"><input type=\"submit\" name=\"open\"></form>"
 		+ "<input type=\"hidden\" name=\"__VIEWSTATE\" value=\"dDw+x/y=\" /></body></html>";
 	static readonly string server = Serve();
 	readonly InternetExplorer ie = new InternetExplorer();
@@ -105,5 +107,23 @@ public class InternetExplorerTests {
 		loading = 0;
 		ie.Navigate(server + "echo");
 		Assert.Equal(new int[] {0, 1, 1}, new int[] {loading, navigated, completed});
+	}
+
+	[Fact]
+	public void ClickButtonSubmitsItsForm() {
+		ie.Navigate(server + "echo");
+		ie.ClickButton("login");
+		Assert.Equal(server + "login", ie.URL);
+		Assert.Contains("Method=POST Referer= Type=application/x-www-form-urlencoded Cookie= Body=user=ann+lee&login=Log+in<", ie.GetDocumentHTML());
+	}
+
+	[Fact]
+	public void ClickButtonTellsOfAndBlocksANewWindow() {
+		int opened = 0;
+		ie.NewWindow += (sender, e) => opened++;
+		ie.Navigate(server + "echo");
+		ie.ClickButton("open");
+		Assert.Equal(1, opened);
+		Assert.Equal(server + "echo", ie.URL);
 	}
 }
