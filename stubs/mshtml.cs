@@ -1,5 +1,6 @@
 // Stands in for MSHTML, Internet Explorer's HTML document (mshtml), which this machine lacks: a page
-// is kept as the text it was served as and read with regular expressions. It renders nothing.
+// is kept as the text it was served as and read with regular expressions. It renders nothing;
+// scripts run with Jint.
 namespace mshtml {
 	using System;
 	using System.Collections;
@@ -134,6 +135,12 @@ namespace mshtml {
 		private readonly HTMLDocumentClass document;
 
 		public HTMLWindow(HTMLDocumentClass document) {this.document = document;}
-		public object execScript(string code, string language) {throw new NotSupportedException(language + " is not supported here.");}
+
+		// Runs JavaScript with Jint, the page's document bound as document; there is no VBScript here.
+		public object execScript(string code, string language) {
+			if (!Regex.IsMatch(language, "^(JavaScript|JScript)$", RegexOptions.IgnoreCase)) {throw new NotSupportedException(language + " is not supported here.");}
+			new Jint.Engine().SetValue("document", document).Execute(code);
+			return null;
+		}
 	}
 }

@@ -126,4 +126,15 @@ public class InternetExplorerTests {
 		Assert.Equal(1, opened);
 		Assert.Equal(server + "echo", ie.URL);
 	}
+
+	[Fact]
+	public void ExecuteScriptRunsJavaScriptAndWrapsFailures() {
+		ie.Navigate(server + "echo");
+		ie.ExecuteScript("document.title = 'x'", null);
+		Assert.Equal("Echo & Page", ie.Title);
+		ie.ExecuteScript("document.title = document.title + ' Two'", "jscript");
+		Assert.Equal("Echo & Page Two", ie.Title);
+		Assert.IsType<NotSupportedException>(Assert.Throws<ScriptException>(() => ie.ExecuteScript("MsgBox 1", "VBScript")).InnerException);
+		Assert.Throws<ScriptException>(() => ie.ExecuteScript("document.title = (", "JavaScript"));
+	}
 }
