@@ -9,6 +9,7 @@ namespace AxSHDocVw {
 	using System.ComponentModel;
 	using System.IO;
 	using System.Net;
+	using System.Runtime.InteropServices;
 	using System.Windows.Forms;
 	using mshtml;
 	using SHDocVw;
@@ -24,6 +25,11 @@ namespace AxSHDocVw {
 
 	public class AxWebBrowser : Control, ISupportInitialize {
 		private CookieContainer cookies = new CookieContainer();
+		private int session;
+
+		// The browser session that wininet.dll's stand-in (wininet.c) counts; KillSession starts a new one.
+		[DllImport("wininet.dll")]
+		private static extern int BrowserSession();
 
 		public AxHost.State OcxState {get; set;}
 		public IHTMLDocument2 Document {get; private set;}
@@ -43,6 +49,10 @@ namespace AxSHDocVw {
 				DWebBrowserEvents2_NewWindow2Event e = new DWebBrowserEvents2_NewWindow2Event();
 				if (NewWindow2 != null) {NewWindow2(this, e);}
 				if (e.cancel) {return;}
+			}
+			if (session != BrowserSession()) {
+				session = BrowserSession();
+				cookies = new CookieContainer();
 			}
 			WebRequest request = WebRequest.Create(URL);
 			HttpWebRequest http = request as HttpWebRequest;

@@ -8,9 +8,6 @@ using System.Threading;
 using Syvetix.InternetFilers;
 using Xunit;
 
-// Windows Forms under Mono wants one test at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class InternetExplorerTests {
 	const string Page = "<html><head><title>Echo &amp; Page</title></head><body><p>Method={0} Referer={1} Type={2} Cookie={3} Body={4}</p>"
 		+ "<form action=\"login\" method=\"post\"><input name=\"user\" value=\"ann lee\"><input type=\"submit\" name=\"login\" value=\"Log in\">"
@@ -19,7 +16,8 @@ public class InternetExplorerTests {
 	static readonly string server = Serve();
 	readonly InternetExplorer ie = new InternetExplorer();
 
-	// Serves Page on a free port of 127.0.0.1, echoing what each request sent; /redirect sends on to /echo.
+	// Serves Page on a free port of 127.0.0.1, echoing what each request sent; /redirect sends on to /echo,
+	// /cookie sets a session cookie.
 	static string Serve() {
 		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 		probe.Start();
@@ -35,6 +33,7 @@ public class InternetExplorerTests {
 		HttpListenerRequest request = context.Request;
 		if (request.Url.AbsolutePath == "/redirect") {context.Response.Redirect(server + "echo");}
 		else {
+			if (request.Url.AbsolutePath == "/cookie") {context.Response.AppendHeader("Set-Cookie", "sid=42; path=/");}
 			string body = new StreamReader(request.InputStream).ReadToEnd();
 			byte[] page = Encoding.UTF8.GetBytes(string.Format(Page, request.HttpMethod, request.Headers["Referer"], request.ContentType, request.Headers["Cookie"], body));
 			context.Response.OutputStream.Write(page, 0, page.Length);
@@ -136,5 +135,15 @@ public class InternetExplorerTests {
 		Assert.Equal("Echo & Page Two", ie.Title);
 		Assert.IsType<NotSupportedException>(Assert.Throws<ScriptException>(() => ie.ExecuteScript("MsgBox 1", "VBScript")).InnerException);
 		Assert.Throws<ScriptException>(() => ie.ExecuteScript("document.title = (", "JavaScript"));
+	}
+
+	[Fact]
+	public void KillSessionDropsTheSessionCookies() {
+		ie.Navigate(server + "cookie");
+		ie.Navigate(server + "echo");
+		Assert.Contains("Cookie=sid=42 ", ie.GetDocumentHTML());
+		ie.KillSession();
+		ie.Navigate(server + "echo");
+		Assert.Contains("Cookie= ", ie.GetDocumentHTML());
 	}
 }
