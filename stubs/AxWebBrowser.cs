@@ -50,8 +50,9 @@ namespace AxSHDocVw {
 				if (NewWindow2 != null) {NewWindow2(this, e);}
 				if (e.cancel) {return;}
 			}
-			if (session != BrowserSession()) {
-				session = BrowserSession();
+			int current = BrowserSession();
+			if (session != current) {
+				session = current;
 				cookies = new CookieContainer();
 			}
 			WebRequest request = WebRequest.Create(URL);
