@@ -19,15 +19,20 @@ public class InternetExplorerTests {
 	// Serves Page on a free port of 127.0.0.1, echoing what each request sent; /redirect sends on to /echo,
 	// /cookie sets a session cookie.
 	static string Serve() {
-		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		string prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-		probe.Stop();
+		string prefix = "http://127.0.0.1:" + FreePort() + "/";
 		HttpListener listener = new HttpListener();
 		listener.Prefixes.Add(prefix);
 		listener.Start();
 		new Thread(() => {while (true) {Answer(listener.GetContext());}}) {IsBackground = true}.Start();
 		return prefix;
+	}
+	// A port of 127.0.0.1 that nothing listens on now.
+	static int FreePort() {
+		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		return port;
 	}
 	static void Answer(HttpListenerContext context) {
 		HttpListenerRequest request = context.Request;
@@ -56,11 +61,7 @@ public class InternetExplorerTests {
 	[Fact]
 	public void NavigateThrowsOnWrongTitleAndOnNoAnswer() {
 		Assert.Throws<UnexpectedPageException>(() => ie.Navigate(server + "echo", "Login"));
-		TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
-		closed.Start();
-		int port = ((IPEndPoint)closed.LocalEndpoint).Port;
-		closed.Stop();
-		Assert.Throws<NavigateException>(() => ie.Navigate("http://127.0.0.1:" + port + "/"));
+		Assert.Throws<NavigateException>(() => ie.Navigate("http://127.0.0.1:" + FreePort() + "/"));
 	}
 
 	[Fact]
