@@ -61,8 +61,8 @@ namespace Syvetix.InternetFilers {
 					// Names and values go out as given, with no URL encoding. For example,
 					// ("a","1") and ("b","2") give "a=1&b=2". A null or empty array gives null,
 					// and all pairs skipped gives an empty string.
+					if (query != string.Empty) {query += "&";}
 					query += string.Format("{0}={1}", qp.Name, qp.Value);
-					if (i != pairs.Length-1) {query += "&";}
 				}
 			}
 			return query;
@@ -128,7 +128,7 @@ namespace Syvetix.InternetFilers {
 		}
 
 		private void navigate(string url, string query, string header, string title) {
-			if (url == null) {throw new ArgumentNullException("Unable to navigate to a null-referenced URL.");}
+			if (url == null) {throw new ArgumentNullException("url", "Unable to navigate to a null-referenced URL.");}
 			
 			//build our post parameters
 			object data = null;
@@ -157,11 +157,11 @@ namespace Syvetix.InternetFilers {
 				throw new NavigateException(string.Format("An error occurred navigating to the following URL: {0}.", url), ex);
 			}
 
-			// Waits until the DocumentComplete flag is set or the control reports
-			// READYSTATE_COMPLETE, pumping messages so browser events can run on this thread.
+			// Waits until DocumentComplete sets the flag, pumping messages so browser events can run
+			// on this thread; the control's ready state may still read complete from the previous page.
 			// Loading subscribers are raised on every pass, about every 10 ms, for as long as the
 			// page loads.
-			while (!loaded && (ie.ReadyState != tagREADYSTATE.READYSTATE_COMPLETE)) {
+			while (!loaded) {
 				Application.DoEvents();
 				Thread.Sleep(10);
 				if (loadingHandler != null) {loadingHandler(this);}
@@ -278,8 +278,8 @@ namespace Syvetix.InternetFilers {
 			IHTMLElementCollection col = Document.all;
 			HTMLInputElementClass loginbutton = (HTMLInputElementClass) col.item(btnName, "");
 			loginbutton.click();			
-			// Polls every 500 ms until the browser is no longer busy. This flag is set here, not
-			// by DocumentComplete.
+			// Polls every 500 ms until DocumentComplete sets this flag or the browser is no longer
+			// busy.
 			while (!loaded){
 				Application.DoEvents();
 				Thread.Sleep(500);

@@ -12,7 +12,6 @@ namespace AxSHDocVw {
 	using System.Runtime.InteropServices;
 	using System.Windows.Forms;
 	using mshtml;
-	using SHDocVw;
 
 	public delegate void DWebBrowserEvents2_DocumentCompleteEventHandler(object sender, DWebBrowserEvents2_DocumentCompleteEvent e);
 	public delegate void DWebBrowserEvents2_NavigateComplete2EventHandler(object sender, DWebBrowserEvents2_NavigateComplete2Event e);
@@ -33,7 +32,6 @@ namespace AxSHDocVw {
 
 		public AxHost.State OcxState {get; set;}
 		public IHTMLDocument2 Document {get; private set;}
-		public tagREADYSTATE ReadyState {get; private set;}
 		public bool Busy {get; private set;}
 		public event DWebBrowserEvents2_DocumentCompleteEventHandler DocumentComplete;
 		public event DWebBrowserEvents2_NavigateComplete2EventHandler NavigateComplete2;
@@ -78,12 +76,10 @@ namespace AxSHDocVw {
 				using (StreamReader reader = new StreamReader(response.GetResponseStream())) {html = reader.ReadToEnd();}
 				location = response.ResponseUri;
 			}
-			ReadyState = tagREADYSTATE.READYSTATE_LOADING;
 			Busy = true;
 			if (!IsHandleCreated) {CreateHandle();}
 			BeginInvoke((MethodInvoker)delegate {
 				Document = new HTMLDocumentClass(this, location.AbsoluteUri, html);
-				ReadyState = tagREADYSTATE.READYSTATE_COMPLETE;
 				Busy = false;
 				if (NavigateComplete2 != null) {NavigateComplete2(this, new DWebBrowserEvents2_NavigateComplete2Event());}
 				if (DocumentComplete != null) {DocumentComplete(this, new DWebBrowserEvents2_DocumentCompleteEvent());}
