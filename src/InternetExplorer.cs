@@ -329,7 +329,7 @@ namespace Syvetix.InternetFilers {
 			this.ie.TabIndex = 0;
 			this.ie.DocumentComplete += new AxSHDocVw.DWebBrowserEvents2_DocumentCompleteEventHandler(this.ie_DocumentComplete);
 			this.ie.NavigateComplete2 += new AxSHDocVw.DWebBrowserEvents2_NavigateComplete2EventHandler(this.ie_NavigateComplete2);
-			this.ie.NewWindow2 += new AxSHDocVw.DWebBrowserEvents2_NewWindow2EventHandler(this.ie_NewWindow3);
+			this.ie.NewWindow2 += new AxSHDocVw.DWebBrowserEvents2_NewWindow2EventHandler(this.ie_NewWindow2);
 			this.ie.NewWindow2 += new AxSHDocVw.DWebBrowserEvents2_NewWindow2EventHandler(this.ie_BlockNewWindow);
 			// 
 			// InternetExplorer
@@ -350,7 +350,7 @@ namespace Syvetix.InternetFilers {
 			loaded = true;
 			if (documentCompleteHandler != null) {documentCompleteHandler(sender, e);}
 		}
-		private void ie_NewWindow3(object sender, AxSHDocVw.DWebBrowserEvents2_NewWindow2Event e) {
+		private void ie_NewWindow2(object sender, AxSHDocVw.DWebBrowserEvents2_NewWindow2Event e) {
 			if (newWindowHandler != null) {newWindowHandler(sender, e);}
 		}
 		private void ie_BlockNewWindow(object sender, AxSHDocVw.DWebBrowserEvents2_NewWindow2Event e) {
