@@ -276,8 +276,8 @@ namespace Syvetix.InternetFilers {
 		public void ClickButton(string btnName){
 			loaded = false;
 			IHTMLElementCollection col = Document.all;
-			HTMLInputElementClass loginbutton = (HTMLInputElementClass) col.item(btnName, "");
-			loginbutton.click();			
+			HTMLInputElementClass button = (HTMLInputElementClass) col.item(btnName, "");
+			button.click();			
 			// Polls every 500 ms until DocumentComplete sets this flag or the browser is no longer
 			// busy.
 			while (!loaded){
