@@ -294,7 +294,7 @@ namespace Syvetix.InternetFilers {
 			// The end session option forces IE to drop all of it's current
 			// settings and restart.
 			try {InternetSetOption(IntPtr.Zero, INTERNET_OPTION_END_BROWSER_SESSION, null, 0);}
-			catch (Exception ex) {ex.ToString();}
+			catch (Exception) {}
 		}
 
 		/// <summary> 
